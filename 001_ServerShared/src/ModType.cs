@@ -1,0 +1,10 @@
+using CoreUtil;
+
+namespace ServerShared
+{
+    public enum ModType
+    {
+        Scene,
+        ClientObjects,
+    }
+}
