@@ -427,12 +427,12 @@ namespace CharDB
             switch(_backupType)
             {
                 case BackupType.Hourly:
-                    return STShardsMessages.StartBackupMessage.RequestedBackupType.REQUEST_BACKUP_HOURLY;
+                    return STShardsMessages.StartBackupMessage.RequestedBackupType.Hourly;
                 case BackupType.Daily:
-                    return STShardsMessages.StartBackupMessage.RequestedBackupType.REQUEST_BACKUP_DAILY;
+                    return STShardsMessages.StartBackupMessage.RequestedBackupType.Daily;
                 case BackupType.Incremental:
                 default:
-                    return STShardsMessages.StartBackupMessage.RequestedBackupType.REQUEST_NONE;
+                    return STShardsMessages.StartBackupMessage.RequestedBackupType.Incremental;
             }
         }
 

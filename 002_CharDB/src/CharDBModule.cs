@@ -524,7 +524,7 @@ namespace CharDB
             var shutdownMessage = messageSystem.DeserializeData<ShutdownRequestMessage>(_message.Message.Data);
             ShardEngineDebug.DebugLog(TraceEventType.Information, "[CharDB::ShutdownRequestMessage] Gameplay requesting shutdown Type: "+shutdownMessage.RequestType);
             
-            if (shutdownMessage.RequestType == ShutdownRequestMessage.ShutdownType.DoShutdown)
+            if (shutdownMessage.RequestType == ShutdownRequestMessage.ShutdownType.Complete)
             {
                 RequestShutdown(shutdownMessage.ShouldRestart);
             }
