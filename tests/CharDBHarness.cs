@@ -2,11 +2,14 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using CharDB;
 using MessageCore;
+using ShardsMessages.CharDBToRegion;
+using ShardsMessages.RegionToCharDB;
 using ShardsMessages.SharedCharDBMessages;
 using Xunit;
 
@@ -41,9 +44,13 @@ namespace ShardsServer.Tests
             Wait(() => CharDBModule.ServerInstance != null, "CharDB start");
         }
 
+        private List<Peer> peers = new List<Peer>();
+
         public Peer Connect(string _moduleName)
         {
-            return new Peer(_moduleName, Port);
+            var peer = new Peer(_moduleName, Port);
+            peers.Add(peer);
+            return peer;
         }
 
         /// <summary>
@@ -53,6 +60,8 @@ namespace ShardsServer.Tests
         {
             if (MainThread.IsAlive)
             {
+                // A region that left must be gone before the final backup, which waits for each region
+                Wait(() => CharDBModule.ServerInstance.GameplayModuleCount == peers.Count(item => item.Name == "gameplay" && !item.Disposed), "regions to leave");
                 using (var control = Connect("clusterControl"))
                 {
                     control.Send(ShutdownRequestMessage.MessageName, new ShutdownRequestMessage() { RequestType = ShutdownRequestMessage.ShutdownType.Complete });
@@ -88,16 +97,21 @@ namespace ShardsServer.Tests
 
     /// <summary>
     /// A region or cluster control as the CharDB sees it: a MessageCore module connected over TCP
-    /// that records every message it receives.
+    /// that records the messages it expects. As a region does, a "gameplay" peer answers each
+    /// StartBackup with BackupComplete unless AnswerBackups is off.
     /// </summary>
     public class Peer : MessageModule, IDisposable
     {
         public string SessionId;
+        public bool Disposed;
+        public volatile bool AnswerBackups = true;
+        private HashSet<string> expected = new HashSet<string>();
         private BlockingCollection<Message> received = new BlockingCollection<Message>();
         private volatile bool running = true;
 
-        public Peer(string _moduleName, int _port) : base(new MessageSystem(0), _moduleName, new List<string>() { "Gameplay", "SharedCharDB", "ClusterControl" })
+        public Peer(string _moduleName, int _port) : base(new MessageSystem(0), _moduleName, new List<string>() { "Gameplay", "SharedCharDB", "ClusterControl", "Global" })
         {
+            RegisterHandler(StartBackupMessage.MessageName, Record);
             messageSystem.RegisterModule(this);
             SessionId = messageSystem.Connect("127.0.0.1", _port, _moduleName);
             new Thread(() => { while (running) { ProcessMessages(); Thread.Sleep(1); } }) { IsBackground = true }.Start();
@@ -107,7 +121,27 @@ namespace ShardsServer.Tests
         {
             foreach (var name in _names)
             {
-                RegisterHandler(name, item => received.Add(item.Message));
+                lock (expected)
+                {
+                    expected.Add(name);
+                }
+                RegisterHandler(name, Record);
+            }
+        }
+
+        private void Record(IncomingMessage _message)
+        {
+            if (_message.Message.Name == StartBackupMessage.MessageName && Name == "gameplay" && AnswerBackups)
+            {
+                var start = messageSystem.DeserializeData<StartBackupMessage>(_message.Message.Data);
+                Send(BackupCompleteMessage.MessageName, new BackupCompleteMessage() { BackupTag = start.BackupTag, RegionName = "region1" });
+            }
+            lock (expected)
+            {
+                if (expected.Contains(_message.Message.Name))
+                {
+                    received.Add(_message.Message);
+                }
             }
         }
 
@@ -130,6 +164,7 @@ namespace ShardsServer.Tests
         public void Dispose()
         {
             running = false;
+            Disposed = true;
             messageSystem.DisconnectModule(SessionId, Name);
         }
     }
