@@ -11,6 +11,7 @@ using ShardsMessages.SharedCharDBMessages;
 using System.Threading;
 using System.IO;
 using System.Linq;
+using Npgsql;
 
 namespace CharDB
 {
@@ -128,6 +129,7 @@ namespace CharDB
             isRemote = _isRemote;
 
             ShardEngineDebug.AddTraceModule("chardb", CreateCharDBTracer());
+            ShardEngineDebug.AddTraceModule("CharacterTransferLog", CreateCharacterTransferTracer());
         }
 
         public void Initialize()
@@ -320,6 +322,10 @@ namespace CharDB
         {
             var charListRequestMessage = messageSystem.DeserializeData<RequestCharListMessage>(_message.Message.Data);
             ShardEngineDebug.DebugLog(TraceEventType.Verbose, "[CharDB::HandleRequestCharListMessage] Retrieving char list for UserId: " + charListRequestMessage.UserId);
+            if (Settings.CharacterTransferEnabled)
+            {
+                ReceiveCharacterTransfers(charListRequestMessage.UserId);
+            }
             var charHeaders = backupManager.RetrieveCharacterList(charListRequestMessage.UserId);
             // Stores the slot count for this user so RetrieveCharacter can report it. The value is
             // updated on every list request.
@@ -364,12 +370,17 @@ namespace CharDB
         public void HandleDeleteCharacterMessage(IncomingMessage _message)
         {
             var deleteMessage = messageSystem.DeserializeData<DeleteCharacterMessage>(_message.Message.Data);
-            bool success = backupManager.DeleteCharacter(deleteMessage.UserId, deleteMessage.CharacterId);
+            DeleteCharacter(deleteMessage.UserId, deleteMessage.CharacterId);
+        }
+
+        private void DeleteCharacter(string _userId, ulong _characterId)
+        {
+            bool success = backupManager.DeleteCharacter(_userId, _characterId);
 
             var deleteResponseMessage = new DeleteCharacterResponseMessage()
             {
-                UserId = deleteMessage.UserId,
-                CharacterId = deleteMessage.CharacterId,
+                UserId = _userId,
+                CharacterId = _characterId,
                 Success = success
             };
 
@@ -466,8 +477,132 @@ namespace CharDB
                 });
         }
 
+        /// <summary>
+        /// Copies a character into the transfer table of the PostgreSQL database, addressed to
+        /// another cluster, then deletes it here unless noDelete is set.
+        /// </summary>
         public void HandleInitiateCharacterTransfer(IncomingMessage _message)
         {
+            var transferMessage = messageSystem.DeserializeData<InitiateCharacterTransfer>(_message.Message.Data);
+            using (new DebugLogScope("CharacterTransferLog"))
+            {
+                if (!Settings.CharacterTransferEnabled)
+                {
+                    ShardEngineDebug.DebugLog(TraceEventType.Warning, "[CharDB::Transfer] Character transfers are disabled. CharacterId: " + transferMessage.characterID);
+                    return;
+                }
+                CharacterRecord record = backupManager.CharDBStorage.RetrieveCharacterRecord(transferMessage.characterID);
+                // The user's list leaves out other users' characters and those deleted since the
+                // last backup.
+                if (record == null || !backupManager.RetrieveCharacterList(transferMessage.userID).Any(item => item.CharacterId == transferMessage.characterID))
+                {
+                    ShardEngineDebug.DebugLog(TraceEventType.Error, "[CharDB::Transfer] Character not found for this user. CharacterId: " + transferMessage.characterID + ", UserId: " + transferMessage.userID);
+                    return;
+                }
+                bool pendingRemap;
+                record.CharacterData = backupManager.RetrieveCharacter(transferMessage.characterID, out pendingRemap);
+                try
+                {
+                    using (var connection = OpenCharacterTransferConnection())
+                    using (var command = new NpgsqlCommand("INSERT INTO CharacterTransfer (DestinationClusterId, SourceClusterId, Premium, TransferTime, CharacterId, UserId, CharacterName, RegionAddress, IsImmortal, PlayerObjectId, CharacterData, CharacterHeaderData) " +
+                        "VALUES (@destination, @source, @premium, @time, @characterId, @userId, @name, @region, @immortal, @playerObjectId, @data, @headerData)", connection))
+                    {
+                        command.Parameters.AddWithValue("destination", transferMessage.toClusterID);
+                        command.Parameters.AddWithValue("source", Settings.ClusterId);
+                        command.Parameters.AddWithValue("premium", transferMessage.premium);
+                        command.Parameters.AddWithValue("time", DateTime.UtcNow);
+                        command.Parameters.AddWithValue("characterId", record.CharacterId);
+                        command.Parameters.AddWithValue("userId", record.UserId);
+                        command.Parameters.AddWithValue("name", (object)record.CharacterName ?? DBNull.Value);
+                        command.Parameters.AddWithValue("region", (object)record.RegionAddress ?? DBNull.Value);
+                        command.Parameters.AddWithValue("immortal", record.IsImmortal);
+                        command.Parameters.AddWithValue("playerObjectId", record.PlayerObjectId);
+                        command.Parameters.AddWithValue("data", (object)record.CharacterData ?? DBNull.Value);
+                        command.Parameters.AddWithValue("headerData", (object)record.CharacterHeaderData ?? DBNull.Value);
+                        command.ExecuteNonQuery();
+                    }
+                }
+                catch (Exception e)
+                {
+                    ShardEngineDebug.DebugLog(TraceEventType.Error, "[CharDB::Transfer] Transfer failed. CharacterId: " + transferMessage.characterID);
+                    ShardEngineDebug.LogException(e);
+                    return;
+                }
+                ShardEngineDebug.DebugLog(TraceEventType.Information, "[CharDB::Transfer] Character sent. CharacterId: " + transferMessage.characterID + ", UserId: " + record.UserId + ", ToClusterId: " + transferMessage.toClusterID + ", NoDelete: " + transferMessage.noDelete);
+                if (!transferMessage.noDelete)
+                {
+                    DeleteCharacter(transferMessage.userID, transferMessage.characterID);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Takes in the characters that other clusters sent to this cluster for the user: each gets
+        /// the next character id and player object id 0, so the region remaps it.
+        /// </summary>
+        private void ReceiveCharacterTransfers(string _userId)
+        {
+            using (new DebugLogScope("CharacterTransferLog"))
+            {
+                try
+                {
+                    using (var connection = OpenCharacterTransferConnection())
+                    {
+                        var transfers = new List<KeyValuePair<long, CharacterRecord>>();
+                        using (var command = new NpgsqlCommand("SELECT TransferId, CharacterName, IsImmortal, CharacterData, CharacterHeaderData FROM CharacterTransfer WHERE DestinationClusterId = @cluster AND UserId = @userId ORDER BY TransferId", connection))
+                        {
+                            command.Parameters.AddWithValue("cluster", Settings.ClusterId);
+                            command.Parameters.AddWithValue("userId", _userId);
+                            using (var reader = command.ExecuteReader())
+                            {
+                                while (reader.Read())
+                                {
+                                    transfers.Add(new KeyValuePair<long, CharacterRecord>(reader.GetInt64(0), new CharacterRecord() { UserId = _userId, CharacterName = reader[1] as string, IsImmortal = reader.GetBoolean(2), CharacterData = reader[3] as byte[], CharacterHeaderData = reader[4] as byte[] }));
+                                }
+                            }
+                        }
+                        foreach (var transfer in transfers)
+                        {
+                            transfer.Value.CharacterId = (long)backupManager.GetNextCharacterId();
+                            backupManager.IncrementNextCharacterId();
+                            backupManager.CharDBStorage.CreateCharacterFromCharacterRecord(transfer.Value);
+                            using (var command = new NpgsqlCommand("DELETE FROM CharacterTransfer WHERE TransferId = @transferId", connection))
+                            {
+                                command.Parameters.AddWithValue("transferId", transfer.Key);
+                                command.ExecuteNonQuery();
+                            }
+                            ShardEngineDebug.DebugLog(TraceEventType.Information, "[CharDB::Transfer] Character received. CharacterId: " + transfer.Value.CharacterId + ", UserId: " + _userId);
+                        }
+                        if (transfers.Count > 0)
+                        {
+                            // The new rows reach the save copies with this backup.
+                            backupManager.BackupRequested = true;
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    ShardEngineDebug.DebugLog(TraceEventType.Error, "[CharDB::Transfer] Receiving transfers failed. UserId: " + _userId);
+                    ShardEngineDebug.LogException(e);
+                }
+            }
+        }
+
+        private NpgsqlConnection OpenCharacterTransferConnection()
+        {
+            var builder = new NpgsqlConnectionStringBuilder(Settings.CharacterTransferPostgresConnectionString);
+            if (Settings.CharacterTransferSSL)
+            {
+                builder.SslMode = SslMode.Require;
+            }
+            var connection = new NpgsqlConnection(builder.ConnectionString);
+            connection.Open();
+            using (var command = new NpgsqlCommand("CREATE TABLE IF NOT EXISTS CharacterTransfer (TransferId bigserial PRIMARY KEY, DestinationClusterId text NOT NULL, SourceClusterId text NOT NULL, Premium boolean NOT NULL, TransferTime timestamptz NOT NULL, " +
+                "CharacterId bigint NOT NULL, UserId text NOT NULL, CharacterName text, RegionAddress text, IsImmortal boolean NOT NULL, PlayerObjectId bigint NOT NULL, CharacterData bytea, CharacterHeaderData bytea)", connection))
+            {
+                command.ExecuteNonQuery();
+            }
+            return connection;
         }
 
         public void HandleSaveItemToStorageMessage(IncomingMessage _message)
