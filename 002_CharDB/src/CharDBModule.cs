@@ -501,32 +501,23 @@ namespace CharDB
                 }
                 bool pendingRemap;
                 record.CharacterData = backupManager.RetrieveCharacter(transferMessage.characterID, out pendingRemap);
-                try
+                using (var connection = OpenCharacterTransferConnection())
+                using (var command = new NpgsqlCommand("INSERT INTO CharacterTransfer (DestinationClusterId, SourceClusterId, Premium, TransferTime, CharacterId, UserId, CharacterName, RegionAddress, IsImmortal, PlayerObjectId, CharacterData, CharacterHeaderData) " +
+                    "VALUES (@destination, @source, @premium, @time, @characterId, @userId, @name, @region, @immortal, @playerObjectId, @data, @headerData)", connection))
                 {
-                    using (var connection = OpenCharacterTransferConnection())
-                    using (var command = new NpgsqlCommand("INSERT INTO CharacterTransfer (DestinationClusterId, SourceClusterId, Premium, TransferTime, CharacterId, UserId, CharacterName, RegionAddress, IsImmortal, PlayerObjectId, CharacterData, CharacterHeaderData) " +
-                        "VALUES (@destination, @source, @premium, @time, @characterId, @userId, @name, @region, @immortal, @playerObjectId, @data, @headerData)", connection))
-                    {
-                        command.Parameters.AddWithValue("destination", transferMessage.toClusterID);
-                        command.Parameters.AddWithValue("source", Settings.ClusterId);
-                        command.Parameters.AddWithValue("premium", transferMessage.premium);
-                        command.Parameters.AddWithValue("time", DateTime.UtcNow);
-                        command.Parameters.AddWithValue("characterId", record.CharacterId);
-                        command.Parameters.AddWithValue("userId", record.UserId);
-                        command.Parameters.AddWithValue("name", (object)record.CharacterName ?? DBNull.Value);
-                        command.Parameters.AddWithValue("region", (object)record.RegionAddress ?? DBNull.Value);
-                        command.Parameters.AddWithValue("immortal", record.IsImmortal);
-                        command.Parameters.AddWithValue("playerObjectId", record.PlayerObjectId);
-                        command.Parameters.AddWithValue("data", (object)record.CharacterData ?? DBNull.Value);
-                        command.Parameters.AddWithValue("headerData", (object)record.CharacterHeaderData ?? DBNull.Value);
-                        command.ExecuteNonQuery();
-                    }
-                }
-                catch (Exception e)
-                {
-                    ShardEngineDebug.DebugLog(TraceEventType.Error, "[CharDB::Transfer] Transfer failed. CharacterId: " + transferMessage.characterID);
-                    ShardEngineDebug.LogException(e);
-                    return;
+                    command.Parameters.AddWithValue("destination", transferMessage.toClusterID);
+                    command.Parameters.AddWithValue("source", Settings.ClusterId);
+                    command.Parameters.AddWithValue("premium", transferMessage.premium);
+                    command.Parameters.AddWithValue("time", DateTime.UtcNow);
+                    command.Parameters.AddWithValue("characterId", record.CharacterId);
+                    command.Parameters.AddWithValue("userId", record.UserId);
+                    command.Parameters.AddWithValue("name", (object)record.CharacterName ?? DBNull.Value);
+                    command.Parameters.AddWithValue("region", (object)record.RegionAddress ?? DBNull.Value);
+                    command.Parameters.AddWithValue("immortal", record.IsImmortal);
+                    command.Parameters.AddWithValue("playerObjectId", record.PlayerObjectId);
+                    command.Parameters.AddWithValue("data", (object)record.CharacterData ?? DBNull.Value);
+                    command.Parameters.AddWithValue("headerData", (object)record.CharacterHeaderData ?? DBNull.Value);
+                    command.ExecuteNonQuery();
                 }
                 ShardEngineDebug.DebugLog(TraceEventType.Information, "[CharDB::Transfer] Character sent. CharacterId: " + transferMessage.characterID + ", UserId: " + record.UserId + ", ToClusterId: " + transferMessage.toClusterID + ", NoDelete: " + transferMessage.noDelete);
                 if (!transferMessage.noDelete)
@@ -544,46 +535,38 @@ namespace CharDB
         {
             using (new DebugLogScope("CharacterTransferLog"))
             {
-                try
+                using (var connection = OpenCharacterTransferConnection())
                 {
-                    using (var connection = OpenCharacterTransferConnection())
+                    var transfers = new List<KeyValuePair<long, CharacterRecord>>();
+                    using (var command = new NpgsqlCommand("SELECT TransferId, CharacterName, IsImmortal, CharacterData, CharacterHeaderData FROM CharacterTransfer WHERE DestinationClusterId = @cluster AND UserId = @userId ORDER BY TransferId", connection))
                     {
-                        var transfers = new List<KeyValuePair<long, CharacterRecord>>();
-                        using (var command = new NpgsqlCommand("SELECT TransferId, CharacterName, IsImmortal, CharacterData, CharacterHeaderData FROM CharacterTransfer WHERE DestinationClusterId = @cluster AND UserId = @userId ORDER BY TransferId", connection))
+                        command.Parameters.AddWithValue("cluster", Settings.ClusterId);
+                        command.Parameters.AddWithValue("userId", _userId);
+                        using (var reader = command.ExecuteReader())
                         {
-                            command.Parameters.AddWithValue("cluster", Settings.ClusterId);
-                            command.Parameters.AddWithValue("userId", _userId);
-                            using (var reader = command.ExecuteReader())
+                            while (reader.Read())
                             {
-                                while (reader.Read())
-                                {
-                                    transfers.Add(new KeyValuePair<long, CharacterRecord>(reader.GetInt64(0), new CharacterRecord() { UserId = _userId, CharacterName = reader[1] as string, IsImmortal = reader.GetBoolean(2), CharacterData = reader[3] as byte[], CharacterHeaderData = reader[4] as byte[] }));
-                                }
+                                transfers.Add(new KeyValuePair<long, CharacterRecord>(reader.GetInt64(0), new CharacterRecord() { UserId = _userId, CharacterName = reader[1] as string, IsImmortal = reader.GetBoolean(2), CharacterData = reader[3] as byte[], CharacterHeaderData = reader[4] as byte[] }));
                             }
-                        }
-                        foreach (var transfer in transfers)
-                        {
-                            transfer.Value.CharacterId = (long)backupManager.GetNextCharacterId();
-                            backupManager.IncrementNextCharacterId();
-                            backupManager.CharDBStorage.CreateCharacterFromCharacterRecord(transfer.Value);
-                            using (var command = new NpgsqlCommand("DELETE FROM CharacterTransfer WHERE TransferId = @transferId", connection))
-                            {
-                                command.Parameters.AddWithValue("transferId", transfer.Key);
-                                command.ExecuteNonQuery();
-                            }
-                            ShardEngineDebug.DebugLog(TraceEventType.Information, "[CharDB::Transfer] Character received. CharacterId: " + transfer.Value.CharacterId + ", UserId: " + _userId);
-                        }
-                        if (transfers.Count > 0)
-                        {
-                            // The new rows reach the save copies with this backup.
-                            backupManager.BackupRequested = true;
                         }
                     }
-                }
-                catch (Exception e)
-                {
-                    ShardEngineDebug.DebugLog(TraceEventType.Error, "[CharDB::Transfer] Receiving transfers failed. UserId: " + _userId);
-                    ShardEngineDebug.LogException(e);
+                    foreach (var transfer in transfers)
+                    {
+                        transfer.Value.CharacterId = (long)backupManager.GetNextCharacterId();
+                        backupManager.IncrementNextCharacterId();
+                        backupManager.CharDBStorage.CreateCharacterFromCharacterRecord(transfer.Value);
+                        using (var command = new NpgsqlCommand("DELETE FROM CharacterTransfer WHERE TransferId = @transferId", connection))
+                        {
+                            command.Parameters.AddWithValue("transferId", transfer.Key);
+                            command.ExecuteNonQuery();
+                        }
+                        ShardEngineDebug.DebugLog(TraceEventType.Information, "[CharDB::Transfer] Character received. CharacterId: " + transfer.Value.CharacterId + ", UserId: " + _userId);
+                    }
+                    if (transfers.Count > 0)
+                    {
+                        // The new rows reach the save copies with this backup.
+                        backupManager.BackupRequested = true;
+                    }
                 }
             }
         }
