@@ -257,7 +257,7 @@ namespace CharDB.SQLite
                         CharacterHeaderData = record.CharacterHeaderData
                     } );
 
-            return null;
+            return results.ToList();
         }
 
         List<KeyValuePair<string, CharacterHeader>> ICharDBStorage.RetrieveAllCharacters()
