@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Threading;
 using CharDB;
 using MessageCore;
+using ShardsMessages.CharDBToClusterControl;
 using ShardsMessages.CharDBToRegion;
 using ShardsMessages.RegionToCharDB;
 using ShardsMessages.SharedCharDBMessages;
@@ -42,13 +43,19 @@ namespace ShardsServer.Tests
             MainThread = new Thread(() => ExitCode = CharDB.Program.Main(new[] { configPath })) { IsBackground = true };
             MainThread.Start();
             Wait(() => CharDBModule.ServerInstance != null, "CharDB start");
+
+            // The module registers after ServerInstance is set; its handshake shows it is serving
+            using (var probe = new Peer("clusterControl", Port, CharDBHandshakeMessage.MessageName))
+            {
+                probe.Receive<CharDBHandshakeMessage>(CharDBHandshakeMessage.MessageName);
+            }
         }
 
         private List<Peer> peers = new List<Peer>();
 
-        public Peer Connect(string _moduleName)
+        public Peer Connect(string _moduleName, params string[] _expected)
         {
-            var peer = new Peer(_moduleName, Port);
+            var peer = new Peer(_moduleName, Port, _expected);
             peers.Add(peer);
             return peer;
         }
@@ -109,9 +116,13 @@ namespace ShardsServer.Tests
         private BlockingCollection<Message> received = new BlockingCollection<Message>();
         private volatile bool running = true;
 
-        public Peer(string _moduleName, int _port) : base(new MessageSystem(0), _moduleName, new List<string>() { "Gameplay", "SharedCharDB", "ClusterControl", "Global" })
+        /// <summary>
+        /// _expected names what the CharDB sends as soon as the session opens.
+        /// </summary>
+        public Peer(string _moduleName, int _port, params string[] _expected) : base(new MessageSystem(0), _moduleName, new List<string>() { "Gameplay", "SharedCharDB", "ClusterControl", "Global" })
         {
             RegisterHandler(StartBackupMessage.MessageName, Record);
+            Expect(_expected);
             messageSystem.RegisterModule(this);
             SessionId = messageSystem.Connect("127.0.0.1", _port, _moduleName);
             new Thread(() => { while (running) { ProcessMessages(); Thread.Sleep(1); } }) { IsBackground = true }.Start();

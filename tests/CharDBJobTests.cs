@@ -40,8 +40,8 @@ namespace ShardsServer.Tests
 
             using (var chardb = new CharDBHarness(folder))
             {
-                using (var control = new ConnectingPeer(chardb.Port, "clusterControl", CharDBHandshakeMessage.MessageName))
-                using (var newRegion = new ConnectingPeer(chardb.Port, "gameplay", GlobalVarUpdateMessage.MessageName, CachedCharHeaderUpdateMessage.MessageName))
+                using (var control = chardb.Connect("clusterControl", CharDBHandshakeMessage.MessageName))
+                using (var newRegion = chardb.Connect("gameplay", GlobalVarUpdateMessage.MessageName, CachedCharHeaderUpdateMessage.MessageName))
                 {
                     Assert.Equal(ulong.Parse(tag), control.Receive<CharDBHandshakeMessage>(CharDBHandshakeMessage.MessageName).CharDBTimeStamp);
                     var globalVar = newRegion.Receive<GlobalVarUpdateMessage>(GlobalVarUpdateMessage.MessageName).Records.Single();
@@ -52,10 +52,10 @@ namespace ShardsServer.Tests
                 }
                 using (var region = chardb.Connect("gameplay"))
                 {
-                    region.Send(RegionHandshakeMessage.MessageName, new RegionHandshakeMessage() { RegionAddress = "10.0.0.9:7000" });
+                    region.Send(RegionHandshakeMessage.MessageName, new RegionHandshakeMessage() { RegionAddress = "region-a:7000" });
                     Assert.Equal(10001UL, Requests.ObjectIdBlock(region));
                     Assert.Equal(new byte[] { 1 }, Requests.RetrieveCharacter(region, "a", 1).CharacterData);
-                    Assert.Contains("10.0.0.9:7000", CharDBModule.ServerInstance.GameplayModuleAddresses.Values);
+                    Assert.Contains("region-a:7000", CharDBModule.ServerInstance.GameplayModuleAddresses.Values);
                 }
                 Assert.True(File.Exists(Path.Combine("logs", "CharDB.log")));
             }
@@ -350,39 +350,6 @@ namespace ShardsServer.Tests
             _region.Expect(AssignObjectIdsMessage.MessageName);
             _region.Send(RequestObjectIdBlockMessage.MessageName, new RequestObjectIdBlockMessage());
             return _region.Receive<AssignObjectIdsMessage>(AssignObjectIdsMessage.MessageName).StartObjectId;
-        }
-    }
-
-    /// <summary>
-    /// A module with its handlers in place before it connects, so it also keeps what the CharDB
-    /// sends as the connection opens. Dispose a "gameplay" one before the harness stops.
-    /// </summary>
-    public class ConnectingPeer : MessageModule, System.IDisposable
-    {
-        private string sessionId;
-        private ConcurrentQueue<Message> received = new ConcurrentQueue<Message>();
-
-        public ConnectingPeer(int _port, string _moduleName, params string[] _names) : base(new MessageSystem(0), _moduleName, new List<string>() { "Gameplay", "SharedCharDB", "ClusterControl" })
-        {
-            foreach (var name in _names)
-            {
-                RegisterHandler(name, item => received.Enqueue(item.Message));
-            }
-            messageSystem.RegisterModule(this);
-            sessionId = messageSystem.Connect("127.0.0.1", _port, _moduleName);
-        }
-
-        public T Receive<T>(string _name)
-        {
-            Message message = null;
-            CharDBHarness.Wait(() => { ProcessMessages(); return received.TryDequeue(out message); }, _name);
-            Assert.Equal(_name, message.Name);
-            return messageSystem.DeserializeData<T>(message.Data);
-        }
-
-        public void Dispose()
-        {
-            messageSystem.DisconnectModule(sessionId, Name);
         }
     }
 }
