@@ -116,6 +116,11 @@ namespace ShardsServer.Tests
 
                 holder.Send(GlobalVarWriteMessage.MessageName, new GlobalVarWriteMessage() { RecordName = "X", TransactionId = "h", Success = false });
                 Assert.Equal("w", waiting.Receive<GlobalVarLockGrantedMessage>(GlobalVarLockGrantedMessage.MessageName).TransactionId);
+
+                // The handed-on lock is valid: its write reaches the other regions
+                holder.Expect(GlobalVarUpdateMessage.MessageName);
+                waiting.Send(GlobalVarWriteMessage.MessageName, new GlobalVarWriteMessage() { RecordName = "X", TransactionId = "w", Success = true, RecordData = new byte[] { 1 } });
+                Assert.Equal("X", holder.Receive<GlobalVarUpdateMessage>(GlobalVarUpdateMessage.MessageName).Records.Single().RecordName);
             }
         }
 

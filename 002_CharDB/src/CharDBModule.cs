@@ -784,6 +784,7 @@ namespace CharDB
                         // A successful write with null data means delete. The entry is dropped
                         // from memory, and a null record is queued so storage removes it too.
                         GlobalVars.Remove(globalVarWriteMessage.RecordName);
+                        entry.Data = null;
 
                         lock (PendingGlobalVarWrites) lock (PendingGlobalVarWrites)
                             {
@@ -863,6 +864,8 @@ namespace CharDB
                 {
                     nextLock.LockTime = DateTime.UtcNow;
                     entry.CurLock = nextLock;
+                    // An entry dropped above is held again while its lock is
+                    GlobalVars[globalVarWriteMessage.RecordName] = entry;
 
                     ShardEngineDebug.DebugLog(TraceEventType.Verbose, "[CharDBModule::HandleGlobalVarWriteMessage] Next lock granted: " + globalVarWriteMessage.RecordName + ", " + nextLock.ToString());
                     messageSystem.SerializeAndSendMessage(nextLock.SessionId, GlobalVarLockGrantedMessage.MessageName, new GlobalVarLockGrantedMessage()
