@@ -188,15 +188,6 @@ namespace ShardsServer.Tests
             }
         }
 
-        /// <summary>
-        /// The CharDB registers its module a moment after the harness sees it start; until then
-        /// a region's messages are dropped. Its taking a region shows it is registered.
-        /// </summary>
-        public static void WaitForCharDBModule()
-        {
-            CharDBHarness.Wait(() => CharDBModule.ServerInstance.GameplayModuleCount > 0, "the CharDB to take the region");
-        }
-
         private static void WaitForDisconnect(Peer _client)
         {
             CharDBHarness.Wait(() => _client.MessageSystem.GetIPAddressForSession(_client.SessionId) == null, "the client to be disconnected");
@@ -211,7 +202,6 @@ namespace ShardsServer.Tests
             using (var gameplay = _chardb.Connect("gameplay"))
             using (var stream = new MemoryStream())
             {
-                WaitForCharDBModule();
                 gameplay.Expect(CreateCharacterResponseMessage.MessageName, CharListMessage.MessageName);
                 gameplay.Send(CharDBCreateCharacterMessage.MessageName, new CharDBCreateCharacterMessage() { UserId = _userId, CharacterName = _name });
                 var created = gameplay.Receive<CreateCharacterResponseMessage>(CreateCharacterResponseMessage.MessageName);
@@ -270,7 +260,6 @@ namespace ShardsServer.Tests
 
             messageSystem.RegisterModule(this);
             charDBSessionId = messageSystem.Connect("127.0.0.1", _charDBPort, "gameplay");
-            UserCoreTests.WaitForCharDBModule();
             thread = new Thread(() => { while (running) { ProcessMessages(); User.Update(); Thread.Sleep(1); } }) { IsBackground = true };
             thread.Start();
         }
