@@ -112,10 +112,9 @@ namespace CharDB.SQLite
             foreach (string path in Directory.GetFiles(c_BACKUP_PATH, "*" + Path.GetExtension(_fileName)))
             {
                 string name = Path.GetFileName(path);
-                string[] parts = Path.GetFileNameWithoutExtension(name).Split('_');
                 ulong tag;
                 SaveType type;
-                if (name.StartsWith(prefix) && parts.Length >= 3 && ulong.TryParse(parts[parts.Length - 2], out tag) && Enum.TryParse(parts[parts.Length - 1], out type))
+                if (name.StartsWith(prefix) && ulong.TryParse(ParseBackupTag(name), out tag) && Enum.TryParse(Path.GetFileNameWithoutExtension(name).Split('_').Last(), out type))
                 {
                     saves.Add(new SaveFile() { FileName = name, Tag = tag, Type = type });
                 }
