@@ -11,15 +11,23 @@ pgbin=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)
 pgdata=/var/tmp/chardb-test-postgres
 pgport=55432
 as_postgres() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
-if [ ! -f "$pgdata/PG_VERSION" ]; then
-  mkdir -p "$pgdata"
+init_pg() {
+  rm -rf "$pgdata" && mkdir -p "$pgdata"
   [ "$(id -u)" != 0 ] || chown postgres "$pgdata"
   as_postgres "$pgbin/initdb" -D "$pgdata" -U postgres --auth-local=trust --auth-host=scram-sha-256 >/dev/null
-fi
-if ! as_postgres "$pgbin/pg_ctl" -D "$pgdata" status >/dev/null; then
+}
+# Only a server that answers is used. One still shutting down is waited for, lock files left behind
+# (a machine restored from a snapshot) are cleared, and a data folder that will not start is made anew.
+start_pg() {
+  rm -f "$pgdata/postmaster.pid" "$pgdata/.s.PGSQL.$pgport.lock"
   as_postgres "$pgbin/pg_ctl" -D "$pgdata" -w -l "$pgdata/server.log" \
-    -o "-p $pgport -c listen_addresses=localhost -c unix_socket_directories=$pgdata" start >/dev/null \
-    || as_postgres "$pgbin/pg_ctl" -D "$pgdata" status >/dev/null
+    -o "-p $pgport -c listen_addresses=localhost -c unix_socket_directories=$pgdata" start >/dev/null
+}
+if ! "$pgbin/pg_isready" -q -h "$pgdata" -p "$pgport"; then
+  as_postgres "$pgbin/pg_ctl" -D "$pgdata" -m fast -w stop >/dev/null 2>&1 || true
+  [ -f "$pgdata/PG_VERSION" ] || init_pg
+  start_pg || { init_pg && start_pg; }
+  trap 'as_postgres "$pgbin/pg_ctl" -D "$pgdata" -m fast -w stop >/dev/null' EXIT
 fi
 sql() { "$pgbin/psql" -h "$pgdata" -p "$pgport" -U postgres -d postgres -tAc "$1"; }
 [ "$(sql "select 1 from pg_roles where rolname = 'chardb'")" = 1 ] || sql "create role chardb login password 'chardb'" >/dev/null
