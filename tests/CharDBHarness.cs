@@ -42,10 +42,16 @@ namespace ShardsServer.Tests
 
             MainThread = new Thread(() => ExitCode = CharDB.Program.Main(new[] { configPath })) { IsBackground = true };
             MainThread.Start();
-            Wait(() => CharDBModule.ServerInstance != null, "CharDB start");
+            WaitUntilServing(Port);
+        }
 
-            // The module registers after ServerInstance is set; its handshake shows it is serving
-            using (var probe = new Peer("clusterControl", Port, CharDBHandshakeMessage.MessageName))
+        /// <summary>
+        /// The module registers after ServerInstance is set; its handshake shows it is serving.
+        /// </summary>
+        public static void WaitUntilServing(int _port)
+        {
+            Wait(() => CharDBModule.ServerInstance != null, "CharDB start");
+            using (var probe = new Peer("clusterControl", _port, CharDBHandshakeMessage.MessageName))
             {
                 probe.Receive<CharDBHandshakeMessage>(CharDBHandshakeMessage.MessageName);
             }
@@ -57,6 +63,9 @@ namespace ShardsServer.Tests
         {
             var peer = new Peer(_moduleName, Port, _expected);
             peers.Add(peer);
+            // Messages of other sessions reach a region only once the module has taken in its connect
+            int regions = peers.Count(item => item.Name == "gameplay" && !item.Disposed);
+            Wait(() => CharDBModule.ServerInstance.GameplayModuleCount == regions || CharDBModule.ServerInstance.ShutdownState.ShouldShutdown, "the region to be known");
             return peer;
         }
 

@@ -97,7 +97,7 @@ namespace ShardsServer.Tests
                     "<CharacterTransfer Enabled=\"" + _transfers.ToString().ToLower() + "\" PostgresConnectionString=\"" + postgres + "\" SSL=\"false\" /></ClusterConfig>");
                 main = new Thread(() => CharDB.Program.Main(new[] { config })) { IsBackground = true };
                 main.Start();
-                CharDBHarness.Wait(() => CharDB.CharDBModule.ServerInstance != null, "CharDB start");
+                CharDBHarness.WaitUntilServing(port);
                 Region = new Peer("gameplay", port);
                 Region.Expect(CreateCharacterResponseMessage.MessageName, DeleteCharacterResponseMessage.MessageName, CharListMessage.MessageName, RetrieveCharacterResponseMessage.MessageName);
             }
