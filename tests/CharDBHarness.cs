@@ -31,13 +31,13 @@ namespace ShardsServer.Tests
         public Thread MainThread;
         public int ExitCode = -1;
 
-        public CharDBHarness(string _folder = null, string _extraConfig = "")
+        public CharDBHarness(string _folder = null, string _clusterId = "test", string _extraConfig = "")
         {
             Folder = _folder ?? Directory.CreateTempSubdirectory("chardb").FullName;
             Directory.SetCurrentDirectory(Folder);
             Port = FreePort();
             string configPath = Path.Combine(Folder, "ClusterConfig.xml");
-            File.WriteAllText(configPath, "<ClusterConfig><ClusterId>test</ClusterId><ServerIndex>" + (Port - 3050) +
+            File.WriteAllText(configPath, "<ClusterConfig><ClusterId>" + _clusterId + "</ClusterId><ServerIndex>" + (Port - 3050) +
                 "</ServerIndex><LogPath>logs</LogPath><BackupFrequency>0</BackupFrequency>" + _extraConfig + "</ClusterConfig>");
 
             MainThread = new Thread(() => ExitCode = CharDB.Program.Main(new[] { configPath })) { IsBackground = true };
@@ -64,9 +64,16 @@ namespace ShardsServer.Tests
             var peer = new Peer(_moduleName, Port, _expected);
             peers.Add(peer);
             // Messages of other sessions reach a region only once the module has taken in its connect
-            int regions = peers.Count(item => item.Name == "gameplay" && !item.Disposed);
-            Wait(() => CharDBModule.ServerInstance.GameplayModuleCount == regions || CharDBModule.ServerInstance.ShutdownState.ShouldShutdown, "the region to be known");
+            Wait(() => AllRegionsKnown() || CharDBModule.ServerInstance.ShutdownState.ShouldShutdown, "the region to be known");
             return peer;
+        }
+
+        /// <summary>
+        /// Whether the CharDB counts just the regions connected here that have not left.
+        /// </summary>
+        private bool AllRegionsKnown()
+        {
+            return CharDBModule.ServerInstance.GameplayModuleCount == peers.Count(item => item.Name == "gameplay" && !item.Disposed);
         }
 
         /// <summary>
@@ -77,7 +84,7 @@ namespace ShardsServer.Tests
             if (MainThread.IsAlive)
             {
                 // A region that left must be gone before the final backup, which waits for each region
-                Wait(() => CharDBModule.ServerInstance.GameplayModuleCount == peers.Count(item => item.Name == "gameplay" && !item.Disposed), "regions to leave");
+                Wait(AllRegionsKnown, "regions to leave");
                 using (var control = Connect("clusterControl"))
                 {
                     control.Send(ShutdownRequestMessage.MessageName, new ShutdownRequestMessage() { RequestType = ShutdownRequestMessage.ShutdownType.Complete });

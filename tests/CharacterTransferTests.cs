@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Threading;
 using ShardsMessages.CharDBToRegion;
 using ShardsMessages.RegionToCharDB;
 using ShardsMessages.SharedCharDBMessages;
@@ -81,25 +79,16 @@ namespace ShardsServer.Tests
         /// </summary>
         private class Cluster : IDisposable
         {
-            public string Folder;
+            public string Folder { get { return chardb.Folder; } }
             public Peer Region;
-            private int port = CharDBHarness.FreePort();
-            private Thread main;
+            private CharDBHarness chardb;
 
             public Cluster(string _clusterId, bool _transfers, string _folder = null)
             {
                 string postgres = Environment.GetEnvironmentVariable("CHARDB_TEST_POSTGRES");
                 Assert.False(string.IsNullOrEmpty(postgres), "CHARDB_TEST_POSTGRES is not set: run the tests with bash .ci/test.sh");
-                Folder = _folder ?? Directory.CreateTempSubdirectory("chardb").FullName;
-                Directory.SetCurrentDirectory(Folder);
-                string config = Path.Combine(Folder, "ClusterConfig.xml");
-                File.WriteAllText(config, "<ClusterConfig><ClusterId>" + _clusterId + "</ClusterId><ServerIndex>" + (port - 3050) + "</ServerIndex><LogPath>logs</LogPath><BackupFrequency>0</BackupFrequency>" +
-                    "<CharacterTransfer Enabled=\"" + _transfers.ToString().ToLower() + "\" PostgresConnectionString=\"" + postgres + "\" SSL=\"false\" /></ClusterConfig>");
-                main = new Thread(() => CharDB.Program.Main(new[] { config })) { IsBackground = true };
-                main.Start();
-                CharDBHarness.WaitUntilServing(port);
-                Region = new Peer("gameplay", port);
-                Region.Expect(CreateCharacterResponseMessage.MessageName, DeleteCharacterResponseMessage.MessageName, CharListMessage.MessageName, RetrieveCharacterResponseMessage.MessageName);
+                chardb = new CharDBHarness(_folder, _clusterId, "<CharacterTransfer Enabled=\"" + _transfers.ToString().ToLower() + "\" PostgresConnectionString=\"" + postgres + "\" SSL=\"false\" />");
+                Region = chardb.Connect("gameplay", CreateCharacterResponseMessage.MessageName, DeleteCharacterResponseMessage.MessageName, CharListMessage.MessageName, RetrieveCharacterResponseMessage.MessageName);
             }
 
             public ulong CreateCharacter(string _userId, string _name, byte _data)
@@ -134,11 +123,7 @@ namespace ShardsServer.Tests
 
             public void Dispose()
             {
-                using (var control = new Peer("clusterControl", port))
-                {
-                    control.Send(ShutdownRequestMessage.MessageName, new ShutdownRequestMessage() { RequestType = ShutdownRequestMessage.ShutdownType.Complete });
-                    Assert.True(main.Join(CharDBHarness.c_timeout), "CharDB did not end");
-                }
+                chardb.Dispose();
                 Region.Dispose();
             }
         }
