@@ -1,15 +1,20 @@
 // STAND-IN: a region server, the game server that drives the CharDB and hosts UserCore, is not
-// rebuilt here. This console program stands in for it (and for the login server and one game
-// client behind it) so that the CharDB and UserCore can be run the way a cluster runs them.
+// rebuilt here. This console program stands in for it (and for cluster control, and the login
+// server and one game client behind it) so that the CharDB and UserCore can be run the way a
+// cluster runs them.
 // It repeats none of the CharDB's logic; for UserCore it does only the host's part.
 //
 // Arguments: <CharDB host> <CharDB port> [region name] [cluster config] [client port] [access list]
 // Commands, one a line on standard input:
 //   send <MessageName> <json>     sends that contract with no session id (CharDB.* reaches the CharDB)
 //   client <MessageName> <json>   sends it from the stand-in's game client to the region
+//   control <MessageName> <json>  sends it as cluster control, on a session to the CharDB of its own
 //   settings <json>               sets fields of UserCore's settings
 //   quit
-// Every message received prints as "<MessageName> <json>", the client's as "client ...".
+// Every message received prints as "<MessageName> <json>", the client's as "client ...", cluster
+// control's as "control ...". For example:
+//   control CharDB.ShutdownRequest {"RequestType":"Complete","ShouldRestart":false}
+//   control Global.PanicMessage {"Reason":"maintenance"}
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -196,6 +201,13 @@ namespace RegionStandIn
             client.Disconnected = (_sessionId, _moduleName) => clientSessionId = null;
             clientSystem.RegisterModule(client);
 
+            // Cluster control, connected to the CharDB as module clusterControl when a control command needs it
+            var controlSystem = new MessageSystem(0);
+            var control = new PrintingModule(controlSystem, "clusterControl", "control ", "ClusterControl", "Global");
+            string controlSessionId = null;
+            control.Disconnected = (_sessionId, _moduleName) => controlSessionId = null;
+            controlSystem.RegisterModule(control);
+
             var commands = new BlockingCollection<string>();
             new Thread(() =>
             {
@@ -233,6 +245,14 @@ namespace RegionStandIn
                             }
                             clientSystem.SerializeAndSendMessage(clientSessionId, parts[1], JsonSerializer.Deserialize(parts[2], Contracts[parts[1]], JsonOptions));
                         }
+                        else if (parts[0] == "control" && parts.Length == 3)
+                        {
+                            if (controlSessionId == null)
+                            {
+                                controlSessionId = controlSystem.Connect(_args[0], int.Parse(_args[1]), "clusterControl");
+                            }
+                            controlSystem.SerializeAndSendMessage(controlSessionId, parts[1], JsonSerializer.Deserialize(parts[2], Contracts[parts[1]], JsonOptions));
+                        }
                         else if (parts[0] == "settings" && parts.Length > 1)
                         {
                             foreach (var field in JsonDocument.Parse(command.Trim().Substring("settings".Length)).RootElement.EnumerateObject())
@@ -254,6 +274,7 @@ namespace RegionStandIn
 
                 region.ProcessMessages();
                 client.ProcessMessages();
+                control.ProcessMessages();
                 foreach (var user in users.Values.ToList())
                 {
                     user.Update();
