@@ -139,6 +139,24 @@ namespace ShardsServer.Tests
             }
         }
 
+        [Fact]
+        public void UnlistedPlayerLogsInWithoutAuthenticationAndGetsOnlyThePlayerTemplate()
+        {
+            using (var chardb = new CharDBHarness())
+            using (var region = new Region(chardb.Port, Settings()))
+            using (var client = region.ConnectClient())
+            {
+                client.Send(LoginMessage.MessageName, Login("plain-user"));
+                var list = client.Receive<CharacterListMessage>(CharacterListMessage.MessageName);
+                Assert.Equal(new[] { "player_template" }, list.StartingTemplates.Select(item => item.TemplateId));
+
+                // A template above the user's access level gives way to the default
+                client.Send(ClientCreateCharacterMessage.MessageName, new ClientCreateCharacterMessage() { CharacterName = "Plain", StartingTemplate = "csr_template" });
+                CharDBHarness.Wait(() => region.User.StartingTemplate != null, "the character to be created");
+                Assert.Equal("player_template", region.User.StartingTemplate);
+            }
+        }
+
         private static SettingsCommon Settings()
         {
             return new SettingsCommon()
@@ -230,6 +248,7 @@ namespace ShardsServer.Tests
             connectTime = _connectTime;
         }
 
+        public string StartingTemplate { get { return startingTemplate; } }
         protected override SettingsCommon settings { get { return regionSettings; } }
         protected override MessageSystem messageSystem { get { return regionMessageSystem; } }
     }

@@ -236,7 +236,8 @@ namespace ServerShared
                 isNewChar = true;
                 charName = _message.CharacterName;
 
-                startingTemplate = (_message.StartingTemplate != null) ? _message.StartingTemplate : settings.StartingTemplates.First().TemplateName;
+                //Only a template offered for the user's access level is taken, as in HandleCharListMessage
+                startingTemplate = (_message.StartingTemplate != null && settings.StartingTemplates.Any(item => item.TemplateName == _message.StartingTemplate && item.AccessLevel <= AccessEntry.UserAccessLevel)) ? _message.StartingTemplate : settings.StartingTemplates.First().TemplateName;
             }
             else
             {
@@ -380,7 +381,8 @@ namespace ServerShared
             }
 
             //Use whichever entry is higher if we can, so certain people can be elevated to higher user access levels through the user whitelist
-            accessEntry = (clientAccess != null) ? clientAccess : matchingEntry;
+            //A user with neither entry logs in as a player
+            accessEntry = (clientAccess != null) ? clientAccess : (matchingEntry ?? new AccessEntry("#" + userId, AccessLevel.Player, false));
 
             if (matchingEntry != null && matchingEntry.UserAccessLevel > accessEntry.UserAccessLevel) {
                 accessEntry.UserAccessLevel = matchingEntry.UserAccessLevel;
