@@ -247,20 +247,27 @@ namespace ShardsServer.Tests
             using (var leaving = chardb.Connect("gameplay"))
             using (var staying = chardb.Connect("gameplay"))
             {
+                ulong deleted = Requests.CreateCharacter(staying, "a", "Gone");
+                ulong kept = Requests.CreateCharacter(staying, "a", "Kept");
                 leaving.AnswerBackups = false;
                 leaving.Expect(StartBackupMessage.MessageName);
-                staying.Expect(StartBackupMessage.MessageName);
+                staying.Expect(StartBackupMessage.MessageName, DeleteCharacterResponseMessage.MessageName, CharListMessage.MessageName);
                 leaving.Send(ShutdownRequestMessage.MessageName, new ShutdownRequestMessage() { RequestType = ShutdownRequestMessage.ShutdownType.Partial });
                 leaving.Send(BackupRequestMessage.MessageName, new BackupRequestMessage());
 
                 var start = leaving.Receive<StartBackupMessage>(StartBackupMessage.MessageName);
                 Assert.True(start.ShutdownOnComplete);
                 Assert.False(staying.Receive<StartBackupMessage>(StartBackupMessage.MessageName).ShutdownOnComplete);
+                // A character created before the backup and deleted while it waits is not written
+                staying.Send(DeleteCharacterMessage.MessageName, new DeleteCharacterMessage() { UserId = "a", CharacterId = deleted });
+                Assert.True(staying.Receive<DeleteCharacterResponseMessage>(DeleteCharacterResponseMessage.MessageName).Success);
                 string save = Path.Combine("Backups", "chardb_" + start.BackupTag + "_Incremental.db");
                 System.Threading.Thread.Sleep(200);
                 Assert.False(File.Exists(save));
                 leaving.Send(BackupCompleteMessage.MessageName, new BackupCompleteMessage() { BackupTag = start.BackupTag });
                 CharDBHarness.Wait(() => File.Exists(save), "the save copy");
+                staying.Send(RequestCharListMessage.MessageName, new RequestCharListMessage() { UserId = "a" });
+                Assert.Equal(kept, staying.Receive<CharListMessage>(CharListMessage.MessageName).Characters.Single().CharacterId);
             }
         }
 

@@ -28,17 +28,18 @@ namespace ShardsServer.Tests
                 return record.CharacterName + " " + record.RegionAddress + " " + record.PlayerObjectId + " " + record.CharacterData?[0] + " " + record.CharacterHeaderData?[0];
             };
 
-            storage.UpdateCharacterData(1, "Two", "r1", 11, new byte[] { 1 }, header);
+            Assert.True(storage.UpdateCharacterData(1, "Two", "r1", 11, new byte[] { 1 }, header));
             Assert.Equal("Two r1 11 1 9", row());
-            storage.UpdateCharacterData(1, "", "r2", 12, new byte[] { 2 }, new byte[] { 8 });
+            Assert.True(storage.UpdateCharacterData(1, "", "r2", 12, new byte[] { 2 }, new byte[] { 8 }));
             Assert.Equal("Two r2 12 2 8", row());
-            storage.UpdateCharacterData(1, "Three", "r3", 13, new byte[] { 3 }, null);
+            Assert.True(storage.UpdateCharacterData(1, "Three", "r3", 13, new byte[] { 3 }, null));
             Assert.Equal("Two r3 13 3 8", row());
-            storage.UpdateCharacterData(1, "Three", null, 14, new byte[] { 4 }, header);
+            Assert.True(storage.UpdateCharacterData(1, "Three", null, 14, new byte[] { 4 }, header));
             Assert.Equal("Two r3 14 4 8", row());
-            storage.UpdateCharacterData(1, "Three", "r5", 0, new byte[] { 5 }, header);
-            storage.UpdateCharacterData(1, "Three", "r5", 15, null, header);
+            Assert.False(storage.UpdateCharacterData(1, "Three", "r5", 0, new byte[] { 5 }, header));
+            Assert.False(storage.UpdateCharacterData(1, "Three", "r5", 15, null, header));
             Assert.Equal("Two r3 14 4 8", row());
+            Assert.False(storage.UpdateCharacterData(2, "Two", "r1", 11, new byte[] { 1 }, header));
             storage.Shutdown();
         }
 
@@ -55,10 +56,13 @@ namespace ShardsServer.Tests
             Assert.False(manager.DeleteCharacter("a", 1));
             ulong created = manager.CreateCharacter("a", "New", false);
             Assert.False(manager.DeleteCharacter("b", created));
+            // A stored character that is not cached is renamed in storage
+            manager.UpdateCharacterName(2, "Renamed");
             manager.UpdateCharacter("a", 2, "r2", 12, new byte[] { 2 }, new byte[] { 9 }, false);
 
             var list = manager.RetrieveCharacterList("a");
             Assert.Equal(new ulong[] { 2, 4 }, list.Select(item => item.CharacterId));
+            Assert.Equal(new[] { "Renamed", "New" }, list.Select(item => item.CharacterName));
             Assert.Equal(new[] { "r2", "" }, list.Select(item => item.RegionAddress));
             Assert.Equal(new byte[] { 9 }, list[0].CharacterHeaderData);
             manager.CharDBStorage.Shutdown();
@@ -96,7 +100,7 @@ namespace ShardsServer.Tests
         }
 
         [Fact]
-        public void GlobalVarLockSkipsADisconnectedRegionAndPassesOnAfterAFailedWrite()
+        public void GlobalVarLockSkipsADisconnectedRegionAndPassesOnAfterAFailedWriteOrALeavingHolder()
         {
             using (var chardb = new CharDBHarness())
             using (var holder = chardb.Connect("gameplay"))
@@ -121,6 +125,14 @@ namespace ShardsServer.Tests
                 holder.Expect(GlobalVarUpdateMessage.MessageName);
                 waiting.Send(GlobalVarWriteMessage.MessageName, new GlobalVarWriteMessage() { RecordName = "X", TransactionId = "w", Success = true, RecordData = new byte[] { 1 } });
                 Assert.Equal("X", holder.Receive<GlobalVarUpdateMessage>(GlobalVarUpdateMessage.MessageName).Records.Single().RecordName);
+
+                // A holder that leaves hands its lock on
+                waiting.Send(GlobalVarLockRequestMessage.MessageName, new GlobalVarLockRequestMessage() { RecordName = "Y", TransactionId = "w2" });
+                waiting.Receive<GlobalVarLockGrantedMessage>(GlobalVarLockGrantedMessage.MessageName);
+                holder.Send(GlobalVarLockRequestMessage.MessageName, new GlobalVarLockRequestMessage() { RecordName = "Y", TransactionId = "h2" });
+                Requests.ObjectIdBlock(holder);
+                waiting.Dispose();
+                Assert.Equal("h2", holder.Receive<GlobalVarLockGrantedMessage>(GlobalVarLockGrantedMessage.MessageName).TransactionId);
             }
         }
 

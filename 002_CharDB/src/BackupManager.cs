@@ -270,12 +270,16 @@ namespace CharDB
 					CoreUtil.ShardEngineDebug.DebugLog(TraceEventType.Information, "[CharDB][Backup] Creating new character entries.");
 
                     // The loop runs only if the live cache still holds entries; createCharList
-                    // itself is the captured snapshot written to the database.
+                    // itself is the captured snapshot written to the database, less the
+                    // characters deleted from the cache since it was captured.
                     if (createCharList != null && charCreateEntryCache.Count() > 0)
                     {
                         for (int i = 0; i < createCharList.Count; ++i)
                         {
-                            charDBStorage.CreateCharacterRecordFromCache(createCharList[i].UserId, createCharList[i]);
+                            if (charCreateEntryCache.ContainsKey(createCharList[i].CharacterId))
+                            {
+                                charDBStorage.CreateCharacterRecordFromCache(createCharList[i].UserId, createCharList[i]);
+                            }
                         }
                     }
 
@@ -592,8 +596,9 @@ namespace CharDB
                 ulong _newPlayerObjectId = 0;
                 charDBStorage.RetrieveCharacterData(_characterId, out characterData, out _newPlayerObjectId);
 
-                // A player object id of 0 means the character is not mapped in, so nothing is
-                // cached and the rename has no effect.
+                // The stored row takes the new name. A player object id of 0 means the character
+                // is not mapped in, so nothing is cached.
+                charDBStorage.UpdateCharacterHeaderName(_characterId, _name);
                 if (_newPlayerObjectId != 0)
                 {
                     charDataCache.AddIfNotExist(_characterId, new CharDataEntry(_characterId, _newPlayerObjectId, _name, null, characterData, null));

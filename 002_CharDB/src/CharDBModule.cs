@@ -64,7 +64,7 @@ namespace CharDB
             public DateTime LockTime;
             /// <summary>
             /// The timeouts are only checked for queued requests when the lock is handed on. A held
-            /// lock is never expired here.
+            /// lock is never expired here; it is released when its region disconnects.
             /// </summary>
             public readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(30);
             public readonly TimeSpan LockTimeout = TimeSpan.FromSeconds(30);
@@ -74,7 +74,7 @@ namespace CharDB
                 return "[GlobalVarLock - SessionId: " + (SessionId != null ? SessionId : "null")
                     + ", TransactionId: " + (TransactionId != null ? TransactionId : null)
                     + ", RequestTime: " + RequestTime.ToShortTimeString()
-                    + ", LockTime: " + LockTime.ToShortDateString()
+                    + ", LockTime: " + LockTime.ToShortTimeString()
                     + "]";
             }
         }
@@ -278,6 +278,16 @@ namespace CharDB
             {
                 ShardEngineDebug.DebugLog(TraceEventType.Information, "[CharDB][OnModuleDisconnect] Gameplay module disconnected: " + _sessionId);
                 gameplayModules.Remove(_sessionId);
+                // A lock the region still holds is released as its failed write would release it,
+                // so the requests queued behind it go on.
+                foreach (var heldName in GlobalVars.Where(item => item.Value.CurLock != null && item.Value.CurLock.SessionId == _sessionId).Select(item => item.Key).ToList())
+                {
+                    using (var stream = new MemoryStream())
+                    {
+                        ProtoBuf.Serializer.Serialize(stream, new GlobalVarWriteMessage() { RecordName = heldName, TransactionId = GlobalVars[heldName].CurLock.TransactionId, Success = false });
+                        HandleGlobalVarWriteMessage(new IncomingMessage() { SessionId = _sessionId, Message = new Message() { Name = GlobalVarWriteMessage.MessageName, Data = stream.ToArray() } });
+                    }
+                }
             }
             else if (_moduleName == "clusterControl")
             {
@@ -864,7 +874,7 @@ namespace CharDB
                 {
                     nextLock.LockTime = DateTime.UtcNow;
                     entry.CurLock = nextLock;
-                    // An entry dropped above is held again while its lock is
+                    // An entry dropped above is held again while a region holds its lock
                     GlobalVars[globalVarWriteMessage.RecordName] = entry;
 
                     ShardEngineDebug.DebugLog(TraceEventType.Verbose, "[CharDBModule::HandleGlobalVarWriteMessage] Next lock granted: " + globalVarWriteMessage.RecordName + ", " + nextLock.ToString());

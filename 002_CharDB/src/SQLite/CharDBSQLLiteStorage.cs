@@ -281,6 +281,7 @@ namespace CharDB.SQLite
 
             newRecord.UserId = _UserId;
             newRecord.CharacterId = (long) _newRecord.CharacterId;
+            newRecord.PlayerObjectId = (long) _newRecord.PlayerObjectId;
             newRecord.CharacterName = _newRecord.CharacterName;
             newRecord.IsImmortal = _newRecord.IsImmortal;
             newRecord.RegionAddress = _newRecord.RegionAddress;
@@ -355,19 +356,19 @@ namespace CharDB.SQLite
             // written.
             if ( ( _characterName != null && _characterName != "" ) && _currentRegionAddress != null && _characterHeaderData != null && _characterData != null && _playerObjectId != 0 )
             {
-                db.Execute( "update SQLiteCharacterRecord set CharacterName=?, RegionAddress=?, CharacterData=?, CharacterHeaderData=?, PlayerObjectId=? where CharacterId=?", _characterName, _currentRegionAddress, _characterData, _characterHeaderData, (long)_playerObjectId, (long)_characterId );
+                return db.Execute( "update SQLiteCharacterRecord set CharacterName=?, RegionAddress=?, CharacterData=?, CharacterHeaderData=?, PlayerObjectId=? where CharacterId=?", _characterName, _currentRegionAddress, _characterData, _characterHeaderData, (long)_playerObjectId, (long)_characterId ) > 0;
             }
             else if ( (_currentRegionAddress != null && _characterHeaderData != null && _characterData != null && _playerObjectId != 0 ) )
             {
-                db.Execute( "update SQLiteCharacterRecord set RegionAddress=?, CharacterData=?, CharacterHeaderData=?, PlayerObjectId=? where CharacterId=?", _currentRegionAddress, _characterData, _characterHeaderData, (long)_playerObjectId, (long)_characterId );
+                return db.Execute( "update SQLiteCharacterRecord set RegionAddress=?, CharacterData=?, CharacterHeaderData=?, PlayerObjectId=? where CharacterId=?", _currentRegionAddress, _characterData, _characterHeaderData, (long)_playerObjectId, (long)_characterId ) > 0;
             }
             else if ( (_currentRegionAddress != null && _characterData != null && _playerObjectId != 0 ) )
             {
-                db.Execute( "update SQLiteCharacterRecord set RegionAddress=?, CharacterData=?, PlayerObjectId=? where CharacterId=?", _currentRegionAddress, _characterData, (long)_playerObjectId, (long)_characterId );
+                return db.Execute( "update SQLiteCharacterRecord set RegionAddress=?, CharacterData=?, PlayerObjectId=? where CharacterId=?", _currentRegionAddress, _characterData, (long)_playerObjectId, (long)_characterId ) > 0;
             }
             else if ( (_characterData != null && _playerObjectId != 0) )
             {
-                db.Execute( "update SQLiteCharacterRecord set CharacterData=?, PlayerObjectId=? where CharacterId=?", _characterData, (long)_playerObjectId, (long)_characterId );
+                return db.Execute( "update SQLiteCharacterRecord set CharacterData=?, PlayerObjectId=? where CharacterId=?", _characterData, (long)_playerObjectId, (long)_characterId ) > 0;
             }
 
             return false;
