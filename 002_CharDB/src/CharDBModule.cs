@@ -284,7 +284,7 @@ namespace CharDB
                 {
                     using (var stream = new MemoryStream())
                     {
-                        ProtoBuf.Serializer.Serialize(stream, new GlobalVarWriteMessage() { RecordName = heldName, TransactionId = GlobalVars[heldName].CurLock.TransactionId, Success = false });
+                        ProtoBuf.Serializer.Serialize(stream, new GlobalVarWriteMessage() { RecordName = heldName, Success = false });
                         HandleGlobalVarWriteMessage(new IncomingMessage() { SessionId = _sessionId, Message = new Message() { Name = GlobalVarWriteMessage.MessageName, Data = stream.ToArray() } });
                     }
                 }
