@@ -7,7 +7,7 @@ using STShardsMessages = ShardsMessages.CharDBToRegion;
 
 namespace CharDB
 {
-	// Simple structure for holding information for updates on the r<egion modules
+	// Simple structure for holding information for updates on the region modules
 	public class GameplayModuleInfo
 	{
 		public bool PendingShutdown;
@@ -393,31 +393,28 @@ namespace CharDB
         {
             BackupType type = BackupType.Incremental;
 
-            long currentTimeStamp = 0;
-            long parsedTimeStamp = 0;
+            long lastTimeStamp = 0;
+            long pendingTimeStamp = 0;
             // If either tag does not parse, e.g. there is no previous backup, the type falls back
             // to Incremental.
-            if (long.TryParse(charDBStorage.GetLastBackupTag(), out currentTimeStamp) &&
-                long.TryParse(_backupTag, out parsedTimeStamp))
+            if (long.TryParse(charDBStorage.GetLastBackupTag(), out lastTimeStamp) &&
+                long.TryParse(_backupTag, out pendingTimeStamp))
             {
-                DateTime pendingDate = CoreUtil.ShardEngineMath.DateTimeHelpers.FromUnixTime(parsedTimeStamp);
-                DateTime currentDate = CoreUtil.ShardEngineMath.DateTimeHelpers.FromUnixTime(currentTimeStamp);
+                DateTime pendingDate = CoreUtil.ShardEngineMath.DateTimeHelpers.FromUnixTime(pendingTimeStamp);
+                DateTime lastDate = CoreUtil.ShardEngineMath.DateTimeHelpers.FromUnixTime(lastTimeStamp);
 
-                // The names are swapped: parsedDate* come from the last stored tag and
-                // currentDate* from the pending one. The comparison is symmetric, so the result is
-                // the same.
-                DateTime parsedDateDayRes = new DateTime(currentDate.Year, currentDate.Month, currentDate.Day, 0, 0, 0);
-                DateTime currentDateDayRes = new DateTime(pendingDate.Year, pendingDate.Month, pendingDate.Day, 0, 0, 0);
+                DateTime lastDateDayRes = new DateTime(lastDate.Year, lastDate.Month, lastDate.Day, 0, 0, 0);
+                DateTime pendingDateDayRes = new DateTime(pendingDate.Year, pendingDate.Month, pendingDate.Day, 0, 0, 0);
                 // A different calendar day wins over a different hour: 23:50 to 00:10 is Daily,
                 // not Hourly.
-                if (parsedDateDayRes != currentDateDayRes)
+                if (lastDateDayRes != pendingDateDayRes)
                 {
                     return BackupType.Daily;
                 }
 
-                DateTime parsedDateHourRes = new DateTime(currentDate.Year, currentDate.Month, currentDate.Day, currentDate.Hour, 0, 0);
-                DateTime currentDateHourRes = new DateTime(pendingDate.Year, pendingDate.Month, pendingDate.Day, pendingDate.Hour, 0, 0);
-                if (parsedDateHourRes != currentDateHourRes)
+                DateTime lastDateHourRes = new DateTime(lastDate.Year, lastDate.Month, lastDate.Day, lastDate.Hour, 0, 0);
+                DateTime pendingDateHourRes = new DateTime(pendingDate.Year, pendingDate.Month, pendingDate.Day, pendingDate.Hour, 0, 0);
+                if (lastDateHourRes != pendingDateHourRes)
                 {
                     return BackupType.Hourly;
                 }
@@ -593,15 +590,15 @@ namespace CharDB
             else
             {
                 // Fetch from CharDB
-                ulong _newPlayerObjectId = 0;
-                charDBStorage.RetrieveCharacterData(_characterId, out characterData, out _newPlayerObjectId);
+                ulong newPlayerObjectId = 0;
+                charDBStorage.RetrieveCharacterData(_characterId, out characterData, out newPlayerObjectId);
 
                 // The stored row takes the new name. A player object id of 0 means the character
                 // is not mapped in, so nothing is cached.
                 charDBStorage.UpdateCharacterHeaderName(_characterId, _name);
-                if (_newPlayerObjectId != 0)
+                if (newPlayerObjectId != 0)
                 {
-                    charDataCache.AddIfNotExist(_characterId, new CharDataEntry(_characterId, _newPlayerObjectId, _name, null, characterData, null));
+                    charDataCache.AddIfNotExist(_characterId, new CharDataEntry(_characterId, newPlayerObjectId, _name, null, characterData, null));
                 }
             }
         }
