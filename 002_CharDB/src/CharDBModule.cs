@@ -40,11 +40,11 @@ namespace CharDB
         {
             get
             {
-                ulong _timestamp = 0;
+                ulong timestamp = 0;
 
-                ulong.TryParse(backupManager.CharDBStorage.GetLastBackupTag(), out _timestamp);
+                ulong.TryParse(backupManager.CharDBStorage.GetLastBackupTag(), out timestamp);
 
-                return _timestamp;
+                return timestamp;
             }
         }
 
@@ -420,8 +420,8 @@ namespace CharDB
         {
             var retrieveMessage = messageSystem.DeserializeData<RetrieveCharacterMessage>(_message.Message.Data);
             ShardEngineDebug.DebugLog(TraceEventType.Verbose, "[CharDB::HandleRetrieveCharacterMessage] Retrieving character with CharacterId: " + retrieveMessage.CharacterId);
-            var getByteSuccess = false;
-            var bytes = backupManager.RetrieveCharacter(retrieveMessage.CharacterId, out getByteSuccess);
+            var pendingRemap = false;
+            var bytes = backupManager.RetrieveCharacter(retrieveMessage.CharacterId, out pendingRemap);
             // A character whose data can't be read is deleted. The response then carries null
             // data.
             if (bytes == null)
@@ -433,7 +433,7 @@ namespace CharDB
                 UserId = retrieveMessage.UserId,
                 CharacterId = retrieveMessage.CharacterId,
                 CharacterData = bytes,
-                PendingRemap = getByteSuccess,
+                PendingRemap = pendingRemap,
                 UsedCharacterSlots = _usedCharacterSlotCache.ContainsKey(retrieveMessage.UserId) ? _usedCharacterSlotCache[retrieveMessage.UserId] : 0
             };
             messageSystem.SerializeAndSendMessage(_message.SessionId, RetrieveCharacterResponseMessage.MessageName, responseMessage);
@@ -769,13 +769,12 @@ namespace CharDB
                             }
                         }
 
-                        var rec = new GlobalVarUpdateMessage();
-                        rec.Records = new GlobalVarRecord[] { new GlobalVarRecord()
+                        var updateMessage = new GlobalVarUpdateMessage();
+                        updateMessage.Records = new GlobalVarRecord[] { new GlobalVarRecord()
                         {
                             RecordData = globalVarWriteMessage.RecordData,
                             RecordName = globalVarWriteMessage.RecordName
                         }};
-                        var updateMessage = rec;
 
                         // The writer is left out because it already holds the new value. Every
                         // other connected region gets the update.
@@ -796,32 +795,31 @@ namespace CharDB
                         GlobalVars.Remove(globalVarWriteMessage.RecordName);
                         entry.Data = null;
 
-                        lock (PendingGlobalVarWrites) lock (PendingGlobalVarWrites)
+                        lock (PendingGlobalVarWrites)
+                        {
+                            if (PendingGlobalVarWritesLookup.ContainsKey(globalVarWriteMessage.RecordName))
                             {
-                                if (PendingGlobalVarWritesLookup.ContainsKey(globalVarWriteMessage.RecordName))
-                                {
-                                    // Overwriting a queued entry with null turns a pending write
-                                    // into a pending delete. There is still one entry per name.
-                                    PendingGlobalVarWrites[PendingGlobalVarWritesLookup[globalVarWriteMessage.RecordName]].RecordData = null;
-                                }
-                                else
-                                {
-                                    PendingGlobalVarWrites.Add(new GlobalVarRecord()
-                                    {
-                                        RecordData = null,
-                                        RecordName = globalVarWriteMessage.RecordName
-                                    });
-                                    PendingGlobalVarWritesLookup[globalVarWriteMessage.RecordName] = PendingGlobalVarWrites.Count - 1;
-                                }
+                                // Overwriting a queued entry with null turns a pending write into a
+                                // pending delete. There is still one entry per name.
+                                PendingGlobalVarWrites[PendingGlobalVarWritesLookup[globalVarWriteMessage.RecordName]].RecordData = null;
                             }
+                            else
+                            {
+                                PendingGlobalVarWrites.Add(new GlobalVarRecord()
+                                {
+                                    RecordData = null,
+                                    RecordName = globalVarWriteMessage.RecordName
+                                });
+                                PendingGlobalVarWritesLookup[globalVarWriteMessage.RecordName] = PendingGlobalVarWrites.Count - 1;
+                            }
+                        }
 
-                        var rec = new GlobalVarUpdateMessage();
-                        rec.Records = new GlobalVarRecord[] { new GlobalVarRecord()
+                        var updateMessage = new GlobalVarUpdateMessage();
+                        updateMessage.Records = new GlobalVarRecord[] { new GlobalVarRecord()
                         {
                             RecordData = null,
                             RecordName = globalVarWriteMessage.RecordName
                         }};
-                        var updateMessage = rec;
 
                         var recipients = gameplayModules.Keys.Where(sessionId => sessionId != _message.SessionId);
 
