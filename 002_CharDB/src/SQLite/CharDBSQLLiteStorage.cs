@@ -127,7 +127,7 @@ namespace CharDB.SQLite
 
             // Journaling is off, so a crash mid-write can leave the working file damaged;
             // durability comes from the backup copies, which the constructor restores from.
-            db.ExecuteScalar<string>( string.Format( "pragma main.journal_mode=OFF" ) );
+            db.ExecuteScalar<string>( "pragma main.journal_mode=OFF" );
             // Rows made by the Create calls other than CreateCharacterFromCharacterRecord have no
             // CharacterData until UpdateCharacterData fills it; any still empty at startup are
             // dropped.
