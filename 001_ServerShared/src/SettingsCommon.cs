@@ -105,18 +105,14 @@ namespace ServerShared
             {
                 if (_config.ClientFloodProtection[0].MessageMax != null && _config.ClientFloodProtection[0].MessageMax != "")
                 {
-                    var tmp_imax = 0;
                     // A failed parse leaves zero, so a malformed value silently becomes zero
                     // instead of raising an error.
-                    int.TryParse(_config.ClientFloodProtection[0].MessageMax, out tmp_imax);
-                    toReturn.MaxEvents = tmp_imax;
+                    int.TryParse(_config.ClientFloodProtection[0].MessageMax, out toReturn.MaxEvents);
                 }
                 if (_config.ClientFloodProtection[0].WindowSizeMS != null && _config.ClientFloodProtection[0].WindowSizeMS != "")
                 {
-                    var tmp_usMS = (ulong)0;
                     // Negative or non-numeric text fails ulong parsing and also yields zero.
-                    ulong.TryParse(_config.ClientFloodProtection[0].WindowSizeMS, out tmp_usMS);
-                    toReturn.WindowSizeMS = tmp_usMS;
+                    ulong.TryParse(_config.ClientFloodProtection[0].WindowSizeMS, out toReturn.WindowSizeMS);
                 }
             }
             return toReturn;

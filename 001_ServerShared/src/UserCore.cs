@@ -390,7 +390,7 @@ namespace ServerShared
             #region Access Restriction Checks
             //Some server status restrictions can leave a player in which they cannot login
             // without administrative access
-            if (!CanLogin() && (int)accessEntry.UserAccessLevel <= (int)AccessLevel.CounselorPlus)
+            if (!CanLogin() && accessEntry.UserAccessLevel <= AccessLevel.CounselorPlus)
             {
                 if (IsServerFull())
                     LoginFail("Server is full.  Please try another server or try again later.", "ServerFull", "Server is full.");
@@ -416,7 +416,7 @@ namespace ServerShared
             if (settings.AccessRestriction != null)
             {
                 var requiredAccessLevel = (AccessLevel)Enum.Parse(typeof(AccessLevel), settings.AccessRestriction);
-                if ((int)accessEntry.UserAccessLevel < (int)requiredAccessLevel)
+                if (accessEntry.UserAccessLevel < requiredAccessLevel)
                 {
                     LoginFail(
                         "Player login for this server is currently disabled.  Please try again later.",
